@@ -477,7 +477,7 @@ namespace CalneMex.Wayfinder.Discovery
             for (int i = 0; i < records.Count; i++)
             {
                 WayfinderPinRecord record = records[i];
-                if (record == null || record.category != WayfinderCategory.Resource)
+                if (record == null || record.category != WayfinderPinCategory.Resource)
                 {
                     continue;
                 }
