@@ -69,6 +69,7 @@ namespace CalneMex.Wayfinder.Tests
             Player = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = Player;
             new GameObject("_Map").AddComponent<Minimap>();
+            Item("Wood", "$item_wood");
             return this;
         }
 
