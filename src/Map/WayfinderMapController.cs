@@ -584,7 +584,7 @@ namespace CalneMex.Wayfinder.Map
                 RemoveOwnPin(map, pin);
             }
 
-            DropPinReferences();
+            _overlayByRecordId.Clear();
         }
 
         private void RemoveOwnPin(Minimap map, Minimap.PinData pin)
@@ -603,6 +603,7 @@ namespace CalneMex.Wayfinder.Map
             _recordByPin.Remove(pin);
         }
 
+        /// <summary>Forgets every pin of the current map: this controller's and the game's it changed.</summary>
         private void DropPinReferences()
         {
             _ownPins.Clear();

@@ -148,7 +148,7 @@ namespace UnityEngine
 
         public static bool Button(Rect rect, GUIContent content, GUIStyle style)
         {
-            return Host.Record("Button", rect, content.text, content.tooltip) && enabled && Host.TakeClick(content.text, content.tooltip);
+            return Host.Record("Button", rect, content.text, content.tooltip) && enabled && (Host.TakeClick(content.text, content.tooltip) || Host.TakeClickAt(rect));
         }
 
         public static void DragWindow(Rect rect)

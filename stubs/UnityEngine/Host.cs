@@ -19,7 +19,8 @@ namespace UnityEngine
 
     public static class Host
     {
-        private static readonly List<string> PendingClicks = new List<string>();
+        private static readonly List<KeyValuePair<string, int>> PendingClicks = new List<KeyValuePair<string, int>>();
+        private static readonly List<Vector2> PendingPoints = new List<Vector2>();
         private static readonly Dictionary<string, string> PendingText = new Dictionary<string, string>();
         private static readonly Dictionary<int, float> PendingSliders = new Dictionary<int, float>();
         private static int _sliderIndex;
@@ -78,6 +79,7 @@ namespace UnityEngine
             }
 
             PendingClicks.Clear();
+            PendingPoints.Clear();
             PendingText.Clear();
             PendingSliders.Clear();
             Input.KeysDown.Clear();
@@ -87,8 +89,14 @@ namespace UnityEngine
         /// <summary>The key is down during the next frame.</summary>
         public static void PressKey(KeyCode key) => Input.KeysDown.Add(key);
 
-        /// <summary>The next button or toggle drawn with this text or tooltip is clicked.</summary>
-        public static void Click(string textOrTooltip) => PendingClicks.Add(textOrTooltip);
+        /// <summary>
+        /// A button or toggle drawn with this text or tooltip is clicked: the first one drawn, or the
+        /// one after as many others of that name as <paramref name="skip"/> says.
+        /// </summary>
+        public static void Click(string textOrTooltip, int skip = 0) => PendingClicks.Add(new KeyValuePair<string, int>(textOrTooltip, skip));
+
+        /// <summary>The next button drawn over this GUI point (top-left origin) is clicked.</summary>
+        public static void ClickAt(Vector2 point) => PendingPoints.Add(point);
 
         /// <summary>The next text field drawn under this control name returns the text.</summary>
         public static void TypeText(string controlName, string text) => PendingText[controlName] = text;
@@ -104,12 +112,23 @@ namespace UnityEngine
             return true;
         }
 
+        internal static bool TakeClickAt(Rect rect)
+        {
+            int index = PendingPoints.FindIndex(rect.Contains);
+            if (index < 0) return false;
+            PendingPoints.RemoveAt(index);
+            return true;
+        }
+
         internal static bool TakeClick(string text, string tooltip)
         {
-            int index = PendingClicks.FindIndex(p => (!string.IsNullOrEmpty(text) && p == text) || (!string.IsNullOrEmpty(tooltip) && p == tooltip));
+            int index = PendingClicks.FindIndex(p => (!string.IsNullOrEmpty(text) && p.Key == text) || (!string.IsNullOrEmpty(tooltip) && p.Key == tooltip));
             if (index < 0) return false;
+            KeyValuePair<string, int> click = PendingClicks[index];
             PendingClicks.RemoveAt(index);
-            return true;
+            if (click.Value == 0) return true;
+            PendingClicks.Insert(index, new KeyValuePair<string, int>(click.Key, click.Value - 1));
+            return false;
         }
 
         internal static bool TakeText(string controlName, out string text)
