@@ -128,6 +128,11 @@ namespace CalneMex.Wayfinder.Tests
             Click(host, "Create Here");
             WayfinderPinRecord camp = WayfinderPlugin.Pins.Records.Single();
             Assert.Equal(("Camp", WayfinderPinCategory.Camp, 7f), (camp.displayName, camp.category, camp.x));
+            Host.TypeText("JW_TEXT_new_pin_name", "  ");
+            host.Run(0.05f);
+            Click(host, "Create Here");
+            Assert.Equal("Wayfinder Pin", WayfinderPlugin.Pins.Records.Last().displayName);
+            WayfinderPlugin.PinManager.Delete(WayfinderPlugin.Pins.Records.Last().id);
 
             // A press and release 50 px apart pans the map; a still click places the pin.
             Host.TypeText("JW_TEXT_new_pin_name", "Lookout");

@@ -50,11 +50,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            return _pixels[y * width + x];
-        }
-
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < _pixels.Length && i < colors.Length; i++) _pixels[i] = colors[i];
