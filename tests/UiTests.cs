@@ -107,6 +107,12 @@ namespace CalneMex.Wayfinder.Tests
             host.Run(0.1f);
             Assert.Contains(host.OwnPins, p => p.m_icon.name == "Wayfinder Dock" && p.m_color.r == 0.95f);
 
+            // Icon and colour go back to their defaults (the icon tile of that name sits between).
+            Click(host, "Default");
+            Host.Click("Default", 1);
+            host.Run(0.05f);
+            Assert.Equal(("wayfinder:custom", 1f), (WayfinderIconPolicy.GetEffectiveIconKey(home), home.colorR));
+
             Click(host, "Delete Pin");
             Assert.NotNull(WayfinderPlugin.PinManager.Find(home.id));
             Click(host, "YES");
@@ -114,6 +120,41 @@ namespace CalneMex.Wayfinder.Tests
             host.Run(2f);
             string file = File.ReadAllText(Path.Combine(host.ConfigFolder, "NorthwindWayfinder", "worlds", "1001.wfd"));
             Assert.DoesNotContain(System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Hearth")), file);
+        }
+
+        [Fact]
+        public void PortalAndVehiclePinsCanBeRenamedAndNamedBackFromTheirTagOrType()
+        {
+            using PluginHost host = OpenMap();
+            GameObject portal = PluginHost.Thing("portal_wood", 20f, 0f);
+            portal.AddComponent<ZNetView>();
+            portal.AddComponent<TeleportWorld>().SetText("home");
+            GameObject ship = PluginHost.Thing("Karve", -20f, 0f);
+            ship.AddComponent<ZNetView>();
+            ship.AddComponent<Ship>();
+            host.Run(3f);
+            WayfinderPinRecord gate = WayfinderPlugin.Pins.Records.Single(r => r.category == WayfinderPinCategory.Portal);
+            WayfinderPinRecord boat = WayfinderPlugin.Pins.Records.Single(r => r.category == WayfinderPinCategory.Vehicle);
+            string boatName = boat.displayName;
+            PressToggle(host);
+            Click(host, "Portals");
+            Assert.Contains(Host.Drawn, c => c.Text.Contains("home  ["));
+            Assert.DoesNotContain(Host.Drawn, c => c.Text.Contains(boatName + "  ["));
+            Click(host, "Portals");
+
+            ClickEntry(host, "home");
+            Host.TypeText("JW_TEXT_rename_full_portal", "Gate");
+            Click(host, "Apply");
+            Assert.Equal("Gate", gate.displayName);
+            Click(host, "Use Portal Tag as Label");
+            Assert.Equal("home", gate.displayName);
+
+            ClickEntry(host, boatName);
+            Host.TypeText("JW_TEXT_rename_full_vehicle", "Old Boat");
+            Click(host, "Apply");
+            Assert.Equal("Old Boat", boat.displayName);
+            Click(host, "Use Vehicle Type as Label");
+            Assert.Equal(boatName, boat.displayName);
         }
 
         [Fact]
