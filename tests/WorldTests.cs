@@ -126,6 +126,27 @@ namespace CalneMex.Wayfinder.Tests
         }
 
         [Fact]
+        public void AGraveFromAnotherWorldNoLongerHoldsItsDeathPin()
+        {
+            using PluginHost host = new PluginHost().World();
+            host.Run(1.1f);
+            Minimap.PinData death = host.Map.AddPin(new Vector3(10f, 0f, 10f), Minimap.PinType.Death, "$map_death", true, false);
+            GameObject old = PluginHost.Thing("Player_tombstone", 10f, 10f);
+            old.AddComponent<ZNetView>();
+            old.AddComponent<TombStone>().Setup("Ari", 1L);
+            host.Run(1.1f);
+
+            ZNet.instance.m_worldUID = 2002L;
+            host.Run(1.1f);
+            GameObject grave = PluginHost.Thing("Player_tombstone", 11f, 10f);
+            grave.AddComponent<ZNetView>();
+            grave.AddComponent<TombStone>().Setup("Ari", 1L);
+            host.Run(1.1f);
+            ZNetScene.instance.Destroy(grave);
+            Assert.DoesNotContain(death, host.Map.GetPins());
+        }
+
+        [Fact]
         public void ExploringRevealsTheWidenedRadiusAndRestoresTheGamesRadius()
         {
             using PluginHost host = new PluginHost().World();
