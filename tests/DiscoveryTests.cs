@@ -9,7 +9,7 @@ namespace CalneMex.Wayfinder.Tests
     /// <summary>Resources, structures, traders, spawners, runestones and the icon registry.</summary>
     public class DiscoveryTests
     {
-        private static WayfinderPinRecord[] Records(WayfinderPinCategory category) => WayfinderPlugin.Pins.Records.Where(r => r.category == category).ToArray();
+        private static WayfinderPinRecord[] Records(WayfinderPinCategory category) => PluginHost.Records(category);
 
         private static Pickable Bush(GameObject item, float x, float z)
         {

@@ -97,6 +97,8 @@ namespace CalneMex.Wayfinder.Tests
 
         internal void Run(float seconds) => Host.RunFor(seconds);
 
+        internal static Pins.WayfinderPinRecord[] Records(Pins.WayfinderPinCategory category) => WayfinderPlugin.Pins.Records.Where(r => r.category == category).ToArray();
+
         internal List<Minimap.PinData> OwnPins => Map.GetPins().Where(p => p.m_type == Minimap.PinType.Icon3).ToList();
 
         internal List<string> Labels()

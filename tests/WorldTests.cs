@@ -9,7 +9,15 @@ namespace CalneMex.Wayfinder.Tests
     /// <summary>Portals, vehicles, enemy sightings, graves, wider exploration and ore diagnostics.</summary>
     public class WorldTests
     {
-        private static WayfinderPinRecord[] Records(WayfinderPinCategory category) => WayfinderPlugin.Pins.Records.Where(r => r.category == category).ToArray();
+        private static WayfinderPinRecord[] Records(WayfinderPinCategory category) => PluginHost.Records(category);
+
+        private static GameObject Grave(float x, float z)
+        {
+            GameObject grave = PluginHost.Thing("Player_tombstone", x, z);
+            grave.AddComponent<ZNetView>();
+            grave.AddComponent<TombStone>().Setup("Ari", 1L);
+            return grave;
+        }
 
         private static TeleportWorld Portal(float x, float z, string tag)
         {
@@ -110,12 +118,8 @@ namespace CalneMex.Wayfinder.Tests
             using PluginHost host = new PluginHost().World();
             host.Run(1.1f);
             Minimap.PinData death = host.Map.AddPin(new Vector3(10f, 0f, 10f), Minimap.PinType.Death, "$map_death", true, false);
-            GameObject first = PluginHost.Thing("Player_tombstone", 10f, 10f);
-            first.AddComponent<ZNetView>();
-            first.AddComponent<TombStone>().Setup("Ari", 1L);
-            GameObject second = PluginHost.Thing("Player_tombstone", 11f, 10f);
-            second.AddComponent<ZNetView>();
-            second.AddComponent<TombStone>().Setup("Ari", 1L);
+            GameObject first = Grave(10f, 10f);
+            GameObject second = Grave(11f, 10f);
             host.Run(1.1f);
 
             // Two graves never share one pin.
@@ -131,16 +135,12 @@ namespace CalneMex.Wayfinder.Tests
             using PluginHost host = new PluginHost().World();
             host.Run(1.1f);
             Minimap.PinData death = host.Map.AddPin(new Vector3(10f, 0f, 10f), Minimap.PinType.Death, "$map_death", true, false);
-            GameObject old = PluginHost.Thing("Player_tombstone", 10f, 10f);
-            old.AddComponent<ZNetView>();
-            old.AddComponent<TombStone>().Setup("Ari", 1L);
+            GameObject old = Grave(10f, 10f);
             host.Run(1.1f);
 
             ZNet.instance.m_worldUID = 2002L;
             host.Run(1.1f);
-            GameObject grave = PluginHost.Thing("Player_tombstone", 11f, 10f);
-            grave.AddComponent<ZNetView>();
-            grave.AddComponent<TombStone>().Setup("Ari", 1L);
+            GameObject grave = Grave(11f, 10f);
             host.Run(1.1f);
             ZNetScene.instance.Destroy(grave);
             Assert.DoesNotContain(death, host.Map.GetPins());
