@@ -38,7 +38,7 @@ namespace CalneMex.Wayfinder.Map
         private readonly WayfinderPinManagementService _manager;
 
         private readonly Dictionary<Minimap.PinData, WayfinderPinRecord> _recordByPin = new Dictionary<Minimap.PinData, WayfinderPinRecord>();
-        private readonly Dictionary<string, Minimap.PinData> _overlayByRecordId = new Dictionary<string, Minimap.PinData>();
+        private readonly Dictionary<WayfinderPinRecord, Minimap.PinData> _overlayByRecord = new Dictionary<WayfinderPinRecord, Minimap.PinData>();
         private readonly HashSet<Minimap.PinData> _ownPins = new HashSet<Minimap.PinData>();
         private readonly Dictionary<Minimap.PinData, Sprite> _deathPinOriginalIcons = new Dictionary<Minimap.PinData, Sprite>();
         private readonly Dictionary<Minimap.PinData, string> _bossPinOriginalNames = new Dictionary<Minimap.PinData, string>();
@@ -113,12 +113,11 @@ namespace CalneMex.Wayfinder.Map
                 }
             }
 
-            foreach (KeyValuePair<string, Minimap.PinData> pair in _overlayByRecordId)
+            foreach (KeyValuePair<WayfinderPinRecord, Minimap.PinData> pair in _overlayByRecord)
             {
-                WayfinderPinRecord record = _manager.Find(pair.Key);
-                if (WayfinderDynamicState.IsDynamicVehicle(record))
+                if (WayfinderDynamicState.IsDynamicVehicle(pair.Key))
                 {
-                    pair.Value.m_pos = record.Position;
+                    pair.Value.m_pos = pair.Key.Position;
                 }
             }
         }
@@ -161,7 +160,10 @@ namespace CalneMex.Wayfinder.Map
             _refreshRequested = true;
         }
 
-        /// <summary>A new map: the old map's pins are gone with it, so only the references are dropped.</summary>
+        /// <summary>
+        /// A map started: pins this controller put on it earlier are removed, those of an earlier
+        /// map went with that map, and the next Tick rebuilds.
+        /// </summary>
         internal void OnMinimapStarted(Minimap map)
         {
             if (map == _map)
@@ -191,9 +193,9 @@ namespace CalneMex.Wayfinder.Map
                 pair.Key.m_size *= WayfinderIconPolicy.GetVisualScale(pair.Value, WayfinderIconPolicy.GetEffectiveIconKey(pair.Value));
             }
 
-            foreach (KeyValuePair<string, Minimap.PinData> pair in _overlayByRecordId)
+            foreach (KeyValuePair<WayfinderPinRecord, Minimap.PinData> pair in _overlayByRecord)
             {
-                ApplyTrackedOverlay(pair.Value, _manager.Find(pair.Key));
+                ApplyTrackedOverlay(pair.Value, pair.Key);
             }
 
             List<Minimap.PinData> pins = GetMapPins(map);
@@ -433,34 +435,25 @@ namespace CalneMex.Wayfinder.Map
         /// <summary>Each shown tracked record gets an overlay pin with the waypoint icon in its slot colour.</summary>
         private void SyncTrackedOverlays(Minimap map)
         {
-            HashSet<string> wanted = new HashSet<string>();
-            foreach (WayfinderPinRecord record in _recordByPin.Values)
+            foreach (WayfinderPinRecord record in new List<WayfinderPinRecord>(_overlayByRecord.Keys))
             {
-                if (record.tracked)
+                if (!record.tracked)
                 {
-                    wanted.Add(record.id);
-                }
-            }
-
-            foreach (string id in new List<string>(_overlayByRecordId.Keys))
-            {
-                if (!wanted.Contains(id))
-                {
-                    RemoveOwnPin(map, _overlayByRecordId[id]);
-                    _overlayByRecordId.Remove(id);
+                    RemoveOwnPin(map, _overlayByRecord[record]);
+                    _overlayByRecord.Remove(record);
                 }
             }
 
             foreach (WayfinderPinRecord record in _recordByPin.Values)
             {
-                if (!wanted.Contains(record.id) || _overlayByRecordId.ContainsKey(record.id))
+                if (!record.tracked || _overlayByRecord.ContainsKey(record))
                 {
                     continue;
                 }
 
                 Minimap.PinData overlay = map.AddPin(record.Position, OwnPinType, string.Empty, false, false);
                 _ownPins.Add(overlay);
-                _overlayByRecordId[record.id] = overlay;
+                _overlayByRecord[record] = overlay;
                 ApplyTrackedOverlay(overlay, record);
             }
         }
@@ -484,11 +477,6 @@ namespace CalneMex.Wayfinder.Map
 
         private void ApplyTrackedOverlay(Minimap.PinData overlay, WayfinderPinRecord record)
         {
-            if (record == null)
-            {
-                return;
-            }
-
             Sprite sprite;
             if (_icons != null && _icons.TryGet(TrackedOverlayIconKey, out sprite))
             {
@@ -584,7 +572,7 @@ namespace CalneMex.Wayfinder.Map
                 RemoveOwnPin(map, pin);
             }
 
-            _overlayByRecordId.Clear();
+            _overlayByRecord.Clear();
         }
 
         private void RemoveOwnPin(Minimap map, Minimap.PinData pin)
@@ -608,7 +596,7 @@ namespace CalneMex.Wayfinder.Map
         {
             _ownPins.Clear();
             _recordByPin.Clear();
-            _overlayByRecordId.Clear();
+            _overlayByRecord.Clear();
             _deathPinOriginalIcons.Clear();
             _bossPinOriginalNames.Clear();
         }

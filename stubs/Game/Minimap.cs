@@ -49,7 +49,7 @@ public class Minimap : MonoBehaviour
     private GameObject m_shipMarker;
     private GameObject m_pinPanel;
 
-    public MapMode Mode { get; private set; } = MapMode.Small;
+    private MapMode m_mode = MapMode.Small;
 
     private void Awake()
     {
@@ -96,7 +96,7 @@ public class Minimap : MonoBehaviour
 
     public void SetMapMode(MapMode mode)
     {
-        Mode = mode;
+        m_mode = mode;
         m_largeRoot.SetActive(mode == MapMode.Large);
         m_smallRoot.SetActive(mode == MapMode.Small);
         if (mode == MapMode.Large && Player.m_localPlayer != null)
@@ -156,7 +156,7 @@ public class Minimap : MonoBehaviour
     {
         foreach (PinData pin in m_pins)
         {
-            pin.m_size = Mode == MapMode.Large ? m_pinSizeLarge : m_pinSizeSmall;
+            pin.m_size = m_mode == MapMode.Large ? m_pinSizeLarge : m_pinSizeSmall;
             pin.m_color = pin.m_checked ? new Color(0.7f, 0.7f, 0.7f, 0.8f) : Color.white;
         }
     }
