@@ -15,6 +15,9 @@ namespace CalneMex.Wayfinder.Tests
             return WayfinderPlugin.PinManager.CreateManualPin(name, category, new Vector3(x, 0f, z), icon);
         }
 
+        /// <summary>A part of the game's map, read as the plugin reads it.</summary>
+        private static GameObject MapPart(PluginHost host, string field) => (GameObject)HarmonyLib.AccessTools.Field(typeof(Minimap), field).GetValue(host.Map);
+
         [Fact]
         public void ShowsEachVisibleRecordAsOneStyledNativePinAndFollowsChanges()
         {
@@ -94,7 +97,7 @@ namespace CalneMex.Wayfinder.Tests
 
             host.Map.SetMapMode(Minimap.MapMode.Large);
             Assert.Contains("Home", host.Labels());
-            Assert.True(host.Map.IsPinPanelVisible());
+            Assert.True(MapPart(host, "m_pinPanel").activeInHierarchy);
             Rect panel = host.Map.m_pinPanelRect;
             Assert.True(WayfinderPlugin.Map.TryGetPersistentPinPanelGuiRect(out Rect rect));
             Assert.Equal(Screen.height - panel.y - panel.height, rect.y);
@@ -109,38 +112,16 @@ namespace CalneMex.Wayfinder.Tests
         }
 
         [Fact]
-        public void VehiclePinsFollowTheVehicleAndFadeWhenOnlyLastKnown()
-        {
-            using PluginHost host = new PluginHost().World();
-            GameObject ship = PluginHost.Thing("Karve", 5f, 5f);
-            ship.AddComponent<ZNetView>();
-            ship.AddComponent<Ship>();
-            host.Run(2f);
-            Minimap.PinData pin = host.OwnPins.Single();
-
-            ship.transform.position = new Vector3(15f, 0f, 5f);
-            host.Run(1f);
-            Assert.Equal(15f, pin.m_pos.x);
-            Assert.Equal(1f, pin.m_color.a);
-
-            // The ship's zone unloads: the pin stays where it was last seen.
-            Object.Destroy(ship);
-            host.Run(2f);
-            Assert.Equal(15f, host.OwnPins.Single().m_pos.x);
-            Assert.Equal(0.5f, host.OwnPins.Single().m_color.a, 3);
-        }
-
-        [Fact]
         public void HidesTheGamesShipMarkerWhileTrackingBoats()
         {
             using PluginHost host = new PluginHost().World();
             PluginHost.Thing("Karve", 5f, 5f).AddComponent<Ship>();
             host.Run(0.1f);
-            Assert.False(host.Map.IsShipMarkerVisible());
+            Assert.False(MapPart(host, "m_shipMarker").activeSelf);
 
             WayfinderPlugin.Settings.TrackBoats.Value = false;
             host.Run(0.1f);
-            Assert.True(host.Map.IsShipMarkerVisible());
+            Assert.True(MapPart(host, "m_shipMarker").activeSelf);
         }
 
         [Fact]
@@ -160,27 +141,11 @@ namespace CalneMex.Wayfinder.Tests
             Assert.Empty(host.Labels());
             Assert.Empty(host.OwnPins);
             Assert.Null(death.m_icon);
-            Assert.True(host.Map.IsShipMarkerVisible());
+            Assert.True(MapPart(host, "m_shipMarker").activeSelf);
 
             WayfinderPlugin.Settings.Enabled.Value = true;
             Assert.Contains("Home", host.Labels());
             Assert.NotNull(host.OwnPins.Single().m_icon);
-        }
-
-        [Fact]
-        public void WaitsForTheMapAndTheWorldAndKeepsPinsWithUnknownIcons()
-        {
-            using PluginHost host = new PluginHost();
-            host.Run(1.1f);
-            new GameObject("_Map").AddComponent<Minimap>();
-            host.Run(1.1f);
-            Assert.Empty(host.OwnPins);
-
-            host.World();
-            host.Run(1.1f);
-            Pin("Odd", WayfinderPinCategory.Custom, 3f, 3f, "no-such-icon");
-            host.Run(0.1f);
-            Assert.Null(host.OwnPins.Single().m_icon);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -19,7 +18,8 @@ namespace CalneMex.Wayfinder.Tests
     internal sealed class PluginHost : IDisposable
     {
         internal readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "wayfinder-tests", Guid.NewGuid().ToString("N"));
-        internal readonly List<string> Log = new List<string>();
+        private readonly StringWriter _console = new StringWriter();
+        private readonly TextWriter _consoleBefore = Console.Out;
         internal GameObject Manager;
         internal ObjectDB Items;
         internal Player Player;
@@ -37,7 +37,7 @@ namespace CalneMex.Wayfinder.Tests
                 File.WriteAllLines(ConfigPath, settings.GroupBy(s => s.Split('.')[0]).SelectMany(g => new[] { "[" + g.Key + "]" }.Concat(g.Select(s => s.Substring(g.Key.Length + 1)))));
             }
 
-            ManualLogSource.Listeners += OnLog;
+            Console.SetOut(_console);
             Load();
         }
 
@@ -107,12 +107,13 @@ namespace CalneMex.Wayfinder.Tests
             return Host.Drawn.Where(c => c.Kind == "Label").Select(c => c.Text).ToList();
         }
 
-        private void OnLog(object sender, LogEventArgs e) => Log.Add(e.Data?.ToString());
+        /// <summary>What the plugin logged to the console, without the logger's "[Level: Source] " prefix.</summary>
+        internal List<string> Log => _console.ToString().Split(Environment.NewLine).Where(l => l.StartsWith("[")).Select(l => l.Substring(l.IndexOf("] ") + 2)).ToList();
 
         public void Dispose()
         {
             if (Manager != null) Unload();
-            ManualLogSource.Listeners -= OnLog;
+            Console.SetOut(_consoleBefore);
             Host.Clear();
             try
             {

@@ -46,6 +46,8 @@ namespace CalneMex.Wayfinder.Tests
             host.Run(0.3f);
         }
 
+        private static bool Drawn(string kind, string text) => Host.Drawn.Any(c => c.Kind == kind && c.Text == text);
+
         private static WayfinderPinRecord Pin(string name, float x, float z) => WayfinderPlugin.PinManager.CreateManualPin(name, WayfinderPinCategory.Base, new Vector3(x, 0f, z), "wayfinder:custom");
 
         [Fact]
@@ -53,14 +55,14 @@ namespace CalneMex.Wayfinder.Tests
         {
             using PluginHost host = OpenMap();
             PressToggle(host);
-            Assert.True(Host.WasDrawn("Label", "VISIBILITY") && Host.WasDrawn("Label", "CREATE PIN"));
+            Assert.True(Drawn("Label", "VISIBILITY") && Drawn("Label", "CREATE PIN"));
             PressToggle(host);
             Assert.False(WayfinderPlugin.PinManagerUI.Visible);
 
             ClickToolbar(host, "JW Add Pin");
-            Assert.True(Host.WasDrawn("Label", "QUICK HELP"));
+            Assert.True(Drawn("Label", "QUICK HELP"));
             ClickToolbar(host, "JW Visibility");
-            Assert.True(Host.WasDrawn("Label", "VISIBILITY") && !Host.WasDrawn("Label", "CREATE PIN"));
+            Assert.True(Drawn("Label", "VISIBILITY") && !Drawn("Label", "CREATE PIN"));
 
             host.Map.SetMapMode(Minimap.MapMode.Small);
             host.Run(0.5f);
@@ -232,8 +234,9 @@ namespace CalneMex.Wayfinder.Tests
             Assert.NotEqual(pins[0].trackSlot, pins[1].trackSlot);
             host.Run(0.5f);
             LineRenderer[] beams = Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None);
-            Assert.Equal(new[] { 10f, 20f }, beams.Select(b => b.GetPosition(0).x).OrderBy(x => x));
-            Assert.InRange(beams[0].GetPosition(1).y - beams[0].GetPosition(0).y, 110f, 130f);
+            Vector3[][] ends = beams.Select(b => (Vector3[])HarmonyLib.AccessTools.Field(typeof(LineRenderer), "_positions").GetValue(b)).ToArray();
+            Assert.Equal(new[] { 10f, 20f }, ends.Select(e => e[0].x).OrderBy(x => x));
+            Assert.InRange(ends[0][1].y - ends[0][0].y, 110f, 130f);
 
             WayfinderPlugin.PinManager.Delete(pins[0].id);
             ClickEntry(host, "Bravo");
@@ -252,14 +255,14 @@ namespace CalneMex.Wayfinder.Tests
             host.Run(0.5f);
 
             float Centre(string text) => Host.Drawn.Where(c => c.Kind == "Label" && c.Text == text).Select(c => c.Rect.Value.x + c.Rect.Value.width * 0.5f).First();
-            Assert.True(Host.WasDrawn("Texture", "Wayfinder HQ Cardinal N"));
+            Assert.True(Drawn("Texture", "Wayfinder HQ Cardinal N"));
             Assert.InRange(Centre("Ahead"), Screen.width * 0.5f - 4f, Screen.width * 0.5f + 4f);
             Assert.InRange(System.Math.Abs(Centre("Behind") - Screen.width * 0.5f), 250f, 360f);
             Assert.Contains(Host.Drawn, c => c.Kind == "Label" && c.Text.Contains("80m"));
 
             WayfinderPlugin.Settings.CompassClampOffscreenTracked.Value = false;
             host.Run(0.1f);
-            Assert.False(Host.WasDrawn("Label", "Behind"));
+            Assert.False(Drawn("Label", "Behind"));
         }
 
         [Fact]

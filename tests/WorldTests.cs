@@ -73,18 +73,22 @@ namespace CalneMex.Wayfinder.Tests
             Assert.Equal(new[] { -20f, 20f }, vehicles.Select(r => r.x).OrderBy(x => x));
             Assert.All(vehicles, r => Assert.True(WayfinderDynamicState.IsLiveVehicle(r)));
 
-            // The ship's zone unloads and loads again: last known meanwhile, live after.
+            // The map pin follows the live ship.
+            ship.transform.position = new Vector3(25f, 0f, 0f);
+            host.Run(1f);
+            Assert.Equal(1f, host.OwnPins.Single(p => p.m_pos.x == 25f).m_color.a);
+
+            // The ship's zone unloads and loads again: last known and faded where it was seen, live after.
             ship.SetActive(false);
             Object.Destroy(ship.GetComponent<Ship>());
             host.Run(2f);
-            WayfinderPinRecord shipPin = Records(WayfinderPinCategory.Vehicle).Single(r => r.x == 20f);
+            WayfinderPinRecord shipPin = Records(WayfinderPinCategory.Vehicle).Single(r => r.x == 25f);
             Assert.True(WayfinderDynamicState.IsLastKnownVehicle(shipPin));
+            Assert.Equal(0.5f, host.OwnPins.Single(p => p.m_pos.x == 25f).m_color.a, 3);
             ship.SetActive(true);
             ship.AddComponent<Ship>();
-            ship.transform.position = new Vector3(25f, 0f, 0f);
             host.Run(2f);
             Assert.True(WayfinderDynamicState.IsLiveVehicle(shipPin));
-            Assert.Equal(25f, shipPin.x);
 
             cart.GetComponent<WearNTear>().Destroy();
             host.Run(2f);

@@ -1854,7 +1854,7 @@ namespace CalneMex.Wayfinder.Management
         /// Vector2 parameter. Each overload that throws or returns something other than a Vector3
         /// is skipped.
         /// </summary>
-        private static bool TryScreenPointToWorld(UnityEngine.Vector3 screenPoint, out UnityEngine.Vector3 worldPosition)
+        internal static bool TryScreenPointToWorld(UnityEngine.Vector3 screenPoint, out UnityEngine.Vector3 worldPosition)
         {
             worldPosition = UnityEngine.Vector3.zero;
             Minimap minimap = Minimap.instance;
@@ -2545,7 +2545,7 @@ namespace CalneMex.Wayfinder.Management
         /// The large map counts as open only when the m_largeRoot GameObject, read by reflection,
         /// is active. If the field cannot be read, the map counts as closed.
         /// </summary>
-        private static bool IsLargeMapOpen()
+        internal static bool IsLargeMapOpen()
         {
             Minimap minimap = Minimap.instance;
             if (minimap == null)

@@ -26,7 +26,6 @@ namespace CalneMex.Wayfinder.Map
         private const string TrackedOverlayIconKey = "wayfinder:active_waypoint";
 
         private static readonly FieldInfo PinsField = AccessTools.Field(typeof(Minimap), "m_pins");
-        private static readonly FieldInfo LargeRootField = AccessTools.Field(typeof(Minimap), "m_largeRoot");
         private static readonly FieldInfo ShipMarkerField = AccessTools.Field(typeof(Minimap), "m_shipMarker");
         private static readonly FieldInfo PinPanelField = AccessTools.Field(typeof(Minimap), "m_pinPanel");
         private static readonly FieldInfo PinPanelRectField = AccessTools.Field(typeof(Minimap), "m_pinPanelRect");
@@ -306,7 +305,7 @@ namespace CalneMex.Wayfinder.Map
         /// </summary>
         internal void EnforceVanillaPersistentPinUiVisibility(Minimap map)
         {
-            if (map == null || !_config.ShowPinManagerMapButton.Value || !IsLargeMapOpen(map) || PinPanelField == null)
+            if (map == null || !_config.ShowPinManagerMapButton.Value || !WayfinderPinManagerUI.IsLargeMapOpen() || PinPanelField == null)
             {
                 return;
             }
@@ -322,21 +321,25 @@ namespace CalneMex.Wayfinder.Map
         /// <summary>Draws the names of this controller's pins on the open large map.</summary>
         internal void DrawLargeMapNameLabels()
         {
-            Minimap map = _map;
-            if (map == null || _recordByPin.Count == 0 || !IsLargeMapOpen(map))
+            if (_map == null || _recordByPin.Count == 0 || !WayfinderPinManagerUI.IsLargeMapOpen())
             {
                 return;
             }
 
+            // The world point under the screen origin and the world step of one pixel right and up.
             Vector3 origin;
-            Vector3 stepX;
-            Vector3 stepY;
-            if (!TryGetScreenToWorld(map, out origin, out stepX, out stepY))
+            Vector3 right;
+            Vector3 up;
+            if (!WayfinderPinManagerUI.TryScreenPointToWorld(Vector3.zero, out origin)
+                || !WayfinderPinManagerUI.TryScreenPointToWorld(new Vector3(1f, 0f, 0f), out right)
+                || !WayfinderPinManagerUI.TryScreenPointToWorld(new Vector3(0f, 1f, 0f), out up))
             {
                 return;
             }
 
             // Inverts the map's linear screen-to-world mapping on the ground plane.
+            Vector3 stepX = right - origin;
+            Vector3 stepY = up - origin;
             float determinant = stepX.x * stepY.z - stepY.x * stepX.z;
             if (Mathf.Abs(determinant) < 1e-6f)
             {
@@ -374,7 +377,7 @@ namespace CalneMex.Wayfinder.Map
         {
             rect = default(Rect);
             Minimap map = Minimap.instance;
-            if (map == null || !IsLargeMapOpen(map) || PinPanelRectField == null)
+            if (map == null || !WayfinderPinManagerUI.IsLargeMapOpen() || PinPanelRectField == null)
             {
                 return false;
             }
@@ -418,8 +421,7 @@ namespace CalneMex.Wayfinder.Map
                     continue;
                 }
 
-                Minimap.PinData pin = map.AddPin(record.Position, OwnPinType, string.Empty, false, false);
-                _ownPins.Add(pin);
+                Minimap.PinData pin = AddOwnPin(map, record);
                 _recordByPin[pin] = record;
                 ApplyIconAndColor(pin, record);
             }
@@ -451,8 +453,7 @@ namespace CalneMex.Wayfinder.Map
                     continue;
                 }
 
-                Minimap.PinData overlay = map.AddPin(record.Position, OwnPinType, string.Empty, false, false);
-                _ownPins.Add(overlay);
+                Minimap.PinData overlay = AddOwnPin(map, record);
                 _overlayByRecord[record] = overlay;
                 ApplyTrackedOverlay(overlay, record);
             }
@@ -565,6 +566,13 @@ namespace CalneMex.Wayfinder.Map
             return mask;
         }
 
+        private Minimap.PinData AddOwnPin(Minimap map, WayfinderPinRecord record)
+        {
+            Minimap.PinData pin = map.AddPin(record.Position, OwnPinType, string.Empty, false, false);
+            _ownPins.Add(pin);
+            return pin;
+        }
+
         private void RemoveOwnPins(Minimap map)
         {
             foreach (Minimap.PinData pin in new List<Minimap.PinData>(_ownPins))
@@ -604,45 +612,6 @@ namespace CalneMex.Wayfinder.Map
         private static List<Minimap.PinData> GetMapPins(Minimap map)
         {
             return PinsField != null ? PinsField.GetValue(map) as List<Minimap.PinData> : null;
-        }
-
-        private static bool IsLargeMapOpen(Minimap map)
-        {
-            GameObject largeRoot = LargeRootField != null ? LargeRootField.GetValue(map) as GameObject : null;
-            return largeRoot != null && largeRoot.activeInHierarchy;
-        }
-
-        /// <summary>
-        /// Reads the map's ScreenToWorldPoint at three screen points: the world point under the
-        /// screen origin and the world step of one pixel right and one pixel up.
-        /// </summary>
-        private static bool TryGetScreenToWorld(Minimap map, out Vector3 origin, out Vector3 stepX, out Vector3 stepY)
-        {
-            origin = stepX = stepY = Vector3.zero;
-            foreach (MethodInfo method in typeof(Minimap).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-            {
-                ParameterInfo[] parameters = method.GetParameters();
-                if (method.Name != "ScreenToWorldPoint" || method.ReturnType != typeof(Vector3) || parameters.Length != 1)
-                {
-                    continue;
-                }
-
-                try
-                {
-                    bool vector2 = parameters[0].ParameterType == typeof(Vector2);
-                    Func<float, float, Vector3> toWorld = (x, y) => (Vector3)method.Invoke(map, new object[] { vector2 ? (object)new Vector2(x, y) : new Vector3(x, y, 0f) });
-                    origin = toWorld(0f, 0f);
-                    stepX = toWorld(1f, 0f) - origin;
-                    stepY = toWorld(0f, 1f) - origin;
-                    return true;
-                }
-                catch
-                {
-                    return false;
-                }
-            }
-
-            return false;
         }
     }
 }

@@ -18,12 +18,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -49,46 +47,19 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Warning = 4, Info = 16 }
-
-    public sealed class LogEventArgs : EventArgs
-    {
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
-        {
-            Data = data;
-            Level = level;
-            Source = source;
-        }
-
-        public object Data { get; }
-        public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
-
-        public override string ToString() => "[" + Level + ": " + Source.SourceName + "] " + Data;
-    }
-
-    /// <summary>Writes to the console; listeners of <see cref="Listeners"/> see every message.</summary>
+    /// <summary>Writes each message to the console as "[Level: Source] message".</summary>
     public sealed class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
 
-        public static event EventHandler<LogEventArgs> Listeners;
+        public void LogInfo(object data) => Console.WriteLine("[Info: " + _sourceName + "] " + data);
 
-        public string SourceName { get; }
-
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-
-        private void Log(LogLevel level, object data)
-        {
-            LogEventArgs args = new LogEventArgs(data, level, this);
-            Console.WriteLine(args.ToString());
-            Listeners?.Invoke(this, args);
-        }
+        public void LogWarning(object data) => Console.WriteLine("[Warning: " + _sourceName + "] " + data);
     }
 }
 

@@ -7,9 +7,9 @@ using UnityEngine;
 
 public class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
+    public enum MapMode { Small, Large }
 
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
+    public enum PinType { Icon0, Icon3, Death, Boss, Ping }
 
     public class PinData
     {
@@ -35,9 +35,6 @@ public class Minimap : MonoBehaviour
     public Vector3 m_largeMapCenter;
     public float m_largeZoom = 1f;
 
-    /// <summary>The game's own choice to show its pin panel on the large map.</summary>
-    public bool m_showPinPanel;
-
     /// <summary>The pin panel's screen rect, bottom-left origin.</summary>
     public Rect m_pinPanelRect = new Rect(1840f, 140f, 64f, 800f);
 
@@ -59,6 +56,7 @@ public class Minimap : MonoBehaviour
         m_shipMarker = new GameObject("ship marker");
         m_pinPanel = new GameObject("pin panel");
         m_pinPanel.transform.parent = m_largeRoot.transform;
+        m_pinPanel.SetActive(false);
         m_largeRoot.SetActive(false);
     }
 
@@ -90,7 +88,6 @@ public class Minimap : MonoBehaviour
             m_shipMarker.SetActive(shipNear);
         }
 
-        m_pinPanel.SetActive(m_showPinPanel);
         UpdatePins();
     }
 
@@ -106,10 +103,6 @@ public class Minimap : MonoBehaviour
     }
 
     public List<PinData> GetPins() => m_pins;
-
-    public bool IsShipMarkerVisible() => m_shipMarker.activeSelf;
-
-    public bool IsPinPanelVisible() => m_pinPanel.activeInHierarchy;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {

@@ -15,24 +15,6 @@ public static class Utils
         int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
         return clone >= 0 ? name.Substring(0, clone).TrimEnd() : name;
     }
-
-    /// <summary>The game's stable string hash, used for prefab and ZDO keys.</summary>
-    public static int GetStableHashCode(string text)
-    {
-        unchecked
-        {
-            int hash1 = 5381;
-            int hash2 = hash1;
-            for (int i = 0; i < text.Length && text[i] != '\0'; i += 2)
-            {
-                hash1 = ((hash1 << 5) + hash1) ^ text[i];
-                if (i == text.Length - 1 || text[i + 1] == '\0') break;
-                hash2 = ((hash2 << 5) + hash2) ^ text[i + 1];
-            }
-
-            return hash1 + hash2 * 1566083941;
-        }
-    }
 }
 
 public sealed class Localization
@@ -120,7 +102,7 @@ public struct ZDOID
     public override string ToString() => m_userID + ":" + m_id;
 }
 
-/// <summary>A network object's shared data: its prefab, position and string values.</summary>
+/// <summary>A network object's shared data: its prefab, position and string values, keyed by the names' hashes.</summary>
 public class ZDO
 {
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
@@ -136,11 +118,11 @@ public class ZDO
 
     public bool IsValid() => m_view != null;
 
-    public int GetPrefab() => Utils.GetStableHashCode(Utils.GetPrefabName(m_view.gameObject));
+    public int GetPrefab() => Utils.GetPrefabName(m_view.gameObject).GetHashCode();
 
     public Vector3 GetPosition() => m_view.transform.position;
 
-    public string GetString(string name, string defaultValue) => GetString(Utils.GetStableHashCode(name), defaultValue);
+    public string GetString(string name, string defaultValue) => GetString(name.GetHashCode(), defaultValue);
 
     public string GetString(int hash, string defaultValue) => m_strings.TryGetValue(hash, out string value) ? value : defaultValue;
 
@@ -149,7 +131,7 @@ public class ZDO
 
 public static class ZDOVars
 {
-    public static readonly int s_tag = Utils.GetStableHashCode("tag");
+    public static readonly int s_tag = "tag".GetHashCode();
 }
 
 public class ZNetView : MonoBehaviour
@@ -170,11 +152,10 @@ public class Character : MonoBehaviour
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = string.Empty;
-    public string m_faction = "ForestMonsters";
     public bool m_boss;
     public bool m_tamed;
 
-    protected virtual void Awake() => s_characters.Add(this);
+    private void Awake() => s_characters.Add(this);
 
     private void OnDestroy() => s_characters.Remove(this);
 
@@ -200,12 +181,6 @@ public class Player : Humanoid
     public bool m_inInterior;
     public bool m_attachedToShip;
 
-    protected override void Awake()
-    {
-        base.Awake();
-        m_faction = "Players";
-    }
-
     public bool InInterior() => m_inInterior;
 
     public bool IsAttachedToShip() => m_attachedToShip;
@@ -222,13 +197,10 @@ public class PlayerController : MonoBehaviour
 
 public class BaseAI : MonoBehaviour
 {
-    /// <summary>Characters of different factions are enemies; a tamed one sides with the players.</summary>
+    /// <summary>A player and a creature that is not tamed are enemies.</summary>
     public static bool IsEnemy(Character a, Character b)
     {
-        if (a == null || b == null || a == b) return false;
-        string factionA = a.m_tamed ? "Players" : a.m_faction;
-        string factionB = b.m_tamed ? "Players" : b.m_faction;
-        return factionA != factionB;
+        return a != null && b != null && a.IsPlayer() != b.IsPlayer() && !a.m_tamed && !b.m_tamed;
     }
 }
 
@@ -244,7 +216,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, Trophy, Misc }
+        public enum ItemType { Material }
 
         public class SharedData
         {
@@ -443,15 +415,15 @@ public class TeleportWorld : MonoBehaviour
 
 public class TombStone : MonoBehaviour
 {
-    public string m_ownerName = string.Empty;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Setup(string ownerName, long ownerUID) => m_ownerName = ownerName;
+    public void Setup(string ownerName, long ownerUID)
+    {
+    }
 }
 
 public class Ship : MonoBehaviour

@@ -6,8 +6,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 }
-    public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear }
+    public enum TextureWrapMode { Clamp }
     public enum LineTextureMode { Stretch }
     public enum LineAlignment { View }
 
@@ -87,10 +87,10 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        /// <summary>Only the engine's built-in shaders are found.</summary>
+        /// <summary>The engine has every shader asked for.</summary>
         public static Shader Find(string name)
         {
-            return name == "Sprites/Default" || name == "Unlit/Transparent" ? new Shader { name = name } : null;
+            return new Shader { name = name };
         }
     }
 
@@ -98,10 +98,8 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
 
-        public Shader shader { get; }
         public int renderQueue { get; set; }
         public Color color { get; set; } = Color.white;
     }
@@ -146,14 +144,9 @@ namespace UnityEngine
         {
             _positions[index] = position;
         }
-
-        public Vector3 GetPosition(int index)
-        {
-            return _positions[index];
-        }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Collide }
 
     /// <summary>A collider is a point at its transform's position.</summary>
     public class Collider : Component

@@ -6,11 +6,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None, F7, F8, LeftControl, LeftShift }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum KeyCode { None, F7 }
+    public enum ScaleMode { StretchToFill, ScaleToFit }
     public enum FontStyle { Normal, Bold }
-    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextAnchor { MiddleCenter }
+    public enum TextClipping { Clip }
 
     public static class Time
     {
@@ -79,7 +79,6 @@ namespace UnityEngine
             fontStyle = other.fontStyle;
             alignment = other.alignment;
             clipping = other.clipping;
-            wordWrap = other.wordWrap;
         }
 
         public static GUIStyle none => new GUIStyle();
@@ -98,7 +97,6 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public TextClipping clipping { get; set; }
-        public bool wordWrap { get; set; }
     }
 
     public sealed class GUISkin

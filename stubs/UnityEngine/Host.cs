@@ -104,8 +104,6 @@ namespace UnityEngine
         /// <summary>The slider drawn at this index in the next frame returns the value.</summary>
         public static void SetSlider(int index, float value) => PendingSliders[index] = value;
 
-        public static bool WasDrawn(string kind, string text) => Drawn.Any(c => c.Kind == kind && c.Text == text);
-
         internal static bool Record(string kind, Rect? rect, string text, string tooltip, string controlName = null)
         {
             Drawn.Add(new DrawnControl { Kind = kind, Rect = rect, Text = text ?? string.Empty, Tooltip = tooltip ?? string.Empty, ControlName = controlName });
