@@ -312,13 +312,17 @@ namespace CalneMex.Wayfinder
                 {
                     _loadedWorldUid = worldUid;
                     // Registries are reset before they are resynced from the loaded locations,
-                    // vehicles and portals, so entries from the previous world are not carried
-                    // over.
+                    // vehicles, portals and spawn areas, so entries from the previous world are not
+                    // carried over.
                     LiveDiscoveryRegistry.ResetForWorld(worldUid);
                     PhysicalSpawnerIndex.Reset();
                     LiveDiscoveryRegistry.SyncFromLoadedLocations();
                     LiveDiscoveryRegistry.SyncVehiclesFromGameInstances();
                     LiveDiscoveryRegistry.SeedLoadedPortals();
+                    foreach (SpawnArea area in UnityEngine.Object.FindObjectsByType<SpawnArea>(FindObjectsSortMode.None))
+                    {
+                        LiveDiscoveryRegistry.RegisterSpawnArea(area);
+                    }
                     if (Vehicles != null) Vehicles.ResetSession();
                     if (Portals != null) Portals.ResetSession();
                     if (Traders != null) Traders.ResetSession();

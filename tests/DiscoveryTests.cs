@@ -55,10 +55,14 @@ namespace CalneMex.Wayfinder.Tests
             host.Run(3f);
             Assert.Equal(new[] { -30f, 30f }, Records(WayfinderPinCategory.Resource).Select(r => r.x).OrderBy(x => x));
 
+            // A person's rename outlasts the next scans.
+            WayfinderPinRecord berries = Records(WayfinderPinCategory.Resource).Single(r => r.x == 30f);
+            WayfinderPlugin.PinManager.Rename(berries.id, "Berry patch");
             WayfinderPlugin.Settings.AutoPinStone.Value = false;
             WayfinderPlugin.Settings.ScanUnexploredAreas.Value = true;
             host.Run(3f);
             Assert.Equal(new[] { 30f, 200f }, Records(WayfinderPinCategory.Resource).Select(r => r.x).OrderBy(x => x));
+            Assert.Equal("Berry patch", berries.displayName);
         }
 
         [Fact]
@@ -89,6 +93,9 @@ namespace CalneMex.Wayfinder.Tests
 
             WayfinderPinRecord crypt = Records(WayfinderPinCategory.Dungeon).Single();
             Assert.Equal(("Burial Chamber", "wayfinder:dungeon"), (crypt.displayName, crypt.iconKey));
+            WayfinderPlugin.PinManager.Rename(crypt.id, "Old crypt");
+            host.Run(15f);
+            Assert.Equal("Old crypt", crypt.displayName);
             WayfinderPinRecord boss = Records(WayfinderPinCategory.Boss).Single();
             Assert.Equal(("Eikthyr", "item:TrophyEikthyr"), (boss.displayName, boss.iconKey));
         }
@@ -112,10 +119,12 @@ namespace CalneMex.Wayfinder.Tests
         [Fact]
         public void SpawnAreasBecomeSpawnerPinsNamedAfterWhatTheySpawn()
         {
-            using PluginHost host = new PluginHost("Discovery.AutoPinSurtlingSpawners = false").World();
-            host.Run(1.1f);
+            using PluginHost host = new PluginHost("Discovery.AutoPinSurtlingSpawners = false");
+            // The nest wakes before the world is joined, as the zones round the player load.
             SpawnArea nest = PluginHost.Thing("Spawner_GreydwarfNest", 30f, 0f).AddComponent<SpawnArea>();
             nest.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = new GameObject("Greydwarf") });
+            host.World();
+            host.Run(1.1f);
             SpawnArea fire = PluginHost.Thing("Spawner_imp_fire", -30f, 0f).AddComponent<SpawnArea>();
             fire.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = new GameObject("Surtling") });
             host.Run(13f);
@@ -142,6 +151,7 @@ namespace CalneMex.Wayfinder.Tests
             WayfinderPinRecord[] found = Records(WayfinderPinCategory.PointOfInterest);
             Assert.Contains(found, r => r.x == 21f && r.displayName == "Runestone");
             Assert.Contains(found, r => r.x == -21f);
+            Assert.Equal("Wayfinder Runestone", host.OwnPins.Single(p => p.m_pos.x == 21f).m_icon.name);
         }
 
         [Fact]

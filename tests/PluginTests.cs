@@ -15,6 +15,7 @@ namespace CalneMex.Wayfinder.Tests
             string config = File.ReadAllText(host.ConfigPath);
             Assert.Contains("Enabled = True", config);
             Assert.Contains("PinManagerToggleKey = F7", config);
+            Assert.Matches(@"\[Interface\][^\[]*# Metres round the player within which the pin manager's Pins list[^\[]*NearbyDiscoveryListRadius = 300", config);
             Assert.Contains("Ari's Wayfinder 1.1.1 loaded.", host.Log);
             string hooks = host.Log.Single(l => l.Contains("input hooks installed"));
             Assert.DoesNotContain("installed: 0.", hooks);

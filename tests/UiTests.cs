@@ -238,8 +238,12 @@ namespace CalneMex.Wayfinder.Tests
             Assert.Equal(new[] { 10f, 20f }, ends.Select(e => e[0].x).OrderBy(x => x));
             Assert.InRange(ends[0][1].y - ends[0][0].y, 110f, 130f);
 
-            WayfinderPlugin.PinManager.Delete(pins[0].id);
-            ClickEntry(host, "Bravo");
+            // A lower limit untracks the second pin and takes its map overlay away.
+            WayfinderPlugin.Settings.MaxTrackedPins.Value = 1;
+            host.Run(0.5f);
+            Assert.False(pins[1].tracked);
+            Assert.Single(host.OwnPins, p => p.m_icon != null && p.m_icon.name == "Wayfinder Active Waypoint");
+            ClickEntry(host, "Alpha");
             Click(host, "Stop Tracking");
             host.Run(0.5f);
             Assert.Empty(Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None));
@@ -284,6 +288,15 @@ namespace CalneMex.Wayfinder.Tests
             Assert.Equal(0f, ZInput.GetMouseScrollWheel());
             host.Map.OnMapLeftClick();
             Assert.False(mine.m_checked);
+
+            // Disabled, the plugin leaves every click and the scroll to the map, where the window stood too.
+            WayfinderPlugin.Settings.Enabled.Value = false;
+            host.Run(0.1f);
+            host.Map.OnMapMiddleClick();
+            host.Map.OnMapDblClick();
+            Assert.Equal(1f, ZInput.GetMouseScrollWheel());
+            Assert.Equal(new[] { Minimap.PinType.Icon0, Minimap.PinType.Ping, Minimap.PinType.Icon0 }, host.Map.GetPins().Select(p => p.m_type).Where(t => t != Minimap.PinType.Icon3));
+            WayfinderPlugin.Settings.Enabled.Value = true;
 
             PressToggle(host);
             Assert.True(ZInput.GetButtonDown("Jump") && host.Player.TakeInput());

@@ -94,11 +94,11 @@ namespace CalneMex.Wayfinder.Core
             CompassTopOffset = config.Bind("Compass", "CompassTopOffset", 12f, "Pixels from the top of the screen.");
             CompassArcDegrees = config.Bind("Compass", "CompassArcDegrees", 180f, "Degrees of view the compass spans.");
             CompassOpacity = config.Bind("Compass", "CompassOpacity", 0.9f, "Opacity of the compass.");
-            NearbyDiscoveryListRadius = config.Bind("Compass", "NearbyDiscoveryListRadius", 300f, "Metres within which pins count as nearby in the pin manager and compass.");
 
             // Interface
             PinManagerToggleKey = config.Bind("Interface", "PinManagerToggleKey", new KeyboardShortcut(KeyCode.F7), "Opens and closes the pin manager on the large map.");
             ShowPinManagerMapButton = config.Bind("Interface", "ShowPinManagerMapButton", true, "Shows the toolbar on the large map.");
+            NearbyDiscoveryListRadius = config.Bind("Interface", "NearbyDiscoveryListRadius", 300f, "Metres round the player within which the pin manager's Pins list shows resources, sightings and habitats while nothing is searched (at least 25).");
         }
 
         internal ConfigEntry<bool> Enabled { get; }
@@ -167,8 +167,8 @@ namespace CalneMex.Wayfinder.Core
         internal ConfigEntry<float> CompassTopOffset { get; }
         internal ConfigEntry<float> CompassArcDegrees { get; }
         internal ConfigEntry<float> CompassOpacity { get; }
-        internal ConfigEntry<float> NearbyDiscoveryListRadius { get; }
         internal ConfigEntry<KeyboardShortcut> PinManagerToggleKey { get; }
         internal ConfigEntry<bool> ShowPinManagerMapButton { get; }
+        internal ConfigEntry<float> NearbyDiscoveryListRadius { get; }
     }
 }

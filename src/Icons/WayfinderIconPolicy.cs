@@ -194,14 +194,15 @@ namespace CalneMex.Wayfinder.Icons
 
             if (record.category == WayfinderPinCategory.Habitat || ContainsAny(value, "drakenest", "volturenest"))
                 return "wayfinder:habitat";
-            // Spawner is tested before runestone, portal and dungeon, so a name such as "cavenest"
-            // gets the spawner icon.
-            if (IsSpawnerLike(value))
-                return "wayfinder:spawner";
+            // Runestones are tested first, as "runestone" holds the spawner test's "nest".
             if (string.Equals(record.iconKey, "wayfinder:runestone", System.StringComparison.OrdinalIgnoreCase))
                 return "wayfinder:runestone";
             if (IsRunestone(value))
                 return "wayfinder:runestone";
+            // Spawner is tested before portal and dungeon, so a name such as "cavenest" gets the
+            // spawner icon.
+            if (IsSpawnerLike(value))
+                return "wayfinder:spawner";
             if (value.Contains("portal"))
                 return "wayfinder:portal";
             if (record.category == WayfinderPinCategory.Dungeon || IsDungeon(value))

@@ -1592,7 +1592,7 @@ namespace CalneMex.Wayfinder.Management
         /// </summary>
         internal bool BeforeVanillaMapLeftDown()
         {
-            if (!IsLargeMapOpen())
+            if (!_config.Enabled.Value || !IsLargeMapOpen())
             {
                 ResetMapPrimaryGesture();
                 return true;
@@ -1618,7 +1618,7 @@ namespace CalneMex.Wayfinder.Management
         /// </summary>
         internal bool BeforeVanillaMapLeftClick()
         {
-            if (!IsLargeMapOpen())
+            if (!_config.Enabled.Value || !IsLargeMapOpen())
             {
                 ResetMapPrimaryGesture();
                 return true;
@@ -1681,15 +1681,15 @@ namespace CalneMex.Wayfinder.Management
         }
 
         /// <summary>
-        /// Prefix for the native double-click. Whenever the large map is open the result is always
-        /// false, so the native handler never sees the double-click, whether or not it selects a
-        /// pin.
+        /// Prefix for the native double-click. Whenever the plugin is enabled and the large map is
+        /// open the result is always false, so the native handler never sees the double-click,
+        /// whether or not it selects a pin.
         /// </summary>
         internal bool BeforeVanillaMapDoubleClick()
         {
             // Never forward a double-click on the open large map to the
-            // native handler.
-            if (!IsLargeMapOpen())
+            // native handler while the plugin is enabled.
+            if (!_config.Enabled.Value || !IsLargeMapOpen())
             {
                 return true;
             }
@@ -1811,7 +1811,7 @@ namespace CalneMex.Wayfinder.Management
 
         internal bool ShouldBlockMapPointerInput()
         {
-            return IsLargeMapOpen() && IsPointerOverWayfinderUi();
+            return _config.Enabled.Value && IsLargeMapOpen() && IsPointerOverWayfinderUi();
         }
 
         internal bool ShouldBlockMapZoomInput()

@@ -88,6 +88,8 @@ namespace CalneMex.Wayfinder.Map
                 Rebuild(map, visibility);
             }
 
+            // Tracking changes bump no revision (a lower limit untracks pins), so overlays follow each frame.
+            SyncTrackedOverlays(map);
             ApplyVanillaBossNames(map);
         }
 

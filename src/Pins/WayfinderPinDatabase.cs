@@ -913,8 +913,8 @@ internal sealed class WayfinderPinDatabase
             for (int m = 0; m < record.members.Count; m++)
             {
                 WayfinderClusterMember member = record.members[m];
-                // Exact duplicates keep the existing record, but refresh its name, icon
-                // and source in place.
+                // Exact duplicates keep the existing record, but fill in a name not yet
+                // resolved and refresh its icon and source in place.
                 if (member.key == memberKey || HorizontalDistance(member.Position, position) <= DuplicatePositionTolerance)
                 {
                     RepairResourceMetadata(record, displayName, iconKey, source);
@@ -2663,7 +2663,8 @@ internal sealed class WayfinderPinDatabase
         }
 
         bool changed = false;
-        if (!string.IsNullOrEmpty(displayName) && !string.Equals(record.displayName, displayName, StringComparison.Ordinal))
+        // Only a name not yet resolved (empty or a $ token) is filled in; a person's rename stays.
+        if (!string.IsNullOrEmpty(displayName) && (string.IsNullOrEmpty(record.displayName) || record.displayName.StartsWith("$", StringComparison.Ordinal)) && !string.Equals(record.displayName, displayName, StringComparison.Ordinal))
         {
             record.displayName = displayName;
             changed = true;
@@ -2698,7 +2699,8 @@ internal sealed class WayfinderPinDatabase
         }
 
         bool changed = false;
-        if (!string.IsNullOrEmpty(displayName) && !string.Equals(record.displayName, displayName, StringComparison.Ordinal))
+        // Only a name not yet resolved (empty or a $ token) is filled in; a person's rename stays.
+        if (!string.IsNullOrEmpty(displayName) && (string.IsNullOrEmpty(record.displayName) || record.displayName.StartsWith("$", StringComparison.Ordinal)) && !string.Equals(record.displayName, displayName, StringComparison.Ordinal))
         {
             record.displayName = displayName;
             changed = true;
