@@ -319,10 +319,7 @@ namespace CalneMex.Wayfinder
                     LiveDiscoveryRegistry.SyncFromLoadedLocations();
                     LiveDiscoveryRegistry.SyncVehiclesFromGameInstances();
                     LiveDiscoveryRegistry.SeedLoadedPortals();
-                    foreach (SpawnArea area in UnityEngine.Object.FindObjectsByType<SpawnArea>(FindObjectsSortMode.None))
-                    {
-                        LiveDiscoveryRegistry.RegisterSpawnArea(area);
-                    }
+                    LiveDiscoveryRegistry.SeedLoadedSpawnAreas();
                     if (Vehicles != null) Vehicles.ResetSession();
                     if (Portals != null) Portals.ResetSession();
                     if (Traders != null) Traders.ResetSession();

@@ -230,6 +230,15 @@ namespace CalneMex.Wayfinder.Discovery
             PruneDead(Portals);
         }
 
+        /// <summary>
+        /// Finds every loaded spawn area in the scene, so one that woke before the world loaded is
+        /// registered again after the reset.
+        /// </summary>
+        internal static void SeedLoadedSpawnAreas()
+        {
+            RegisterMany(UnityEngine.Object.FindObjectsByType<SpawnArea>(FindObjectsSortMode.None), RegisterSpawnArea);
+        }
+
         private static void RegisterVehicleCollection(IEnumerable values, bool isCart)
         {
             if (values == null)

@@ -63,7 +63,8 @@ namespace CalneMex.Wayfinder.Map
 
         /// <summary>
         /// Keeps the native pins in step with the records: rebuilds when the records, the world,
-        /// the map or the category visibility changed, or after ForceRefresh.
+        /// the map or the category visibility changed, or after ForceRefresh; overlays follow
+        /// the tracked records on every call.
         /// </summary>
         internal void Tick()
         {
@@ -427,8 +428,6 @@ namespace CalneMex.Wayfinder.Map
                 _recordByPin[pin] = record;
                 ApplyIconAndColor(pin, record);
             }
-
-            SyncTrackedOverlays(map);
 
             _refreshRequested = false;
             _builtRevision = _pins.Revision;
