@@ -87,6 +87,7 @@ namespace CalneMex.Wayfinder.Tests
             PluginHost.Thing("Crypt2", 30f, -25f).AddComponent<Location>();
             PluginHost.Thing("Eikthyrnir", -40f, 20f).AddComponent<Location>();
             PluginHost.Thing("GDKing", 40f, 40f).AddComponent<Location>();
+            PluginHost.Thing("Mistlands_DvergrBossEntrance1", -10f, 20f).AddComponent<Location>();
             PluginHost.Thing("Crypt3", 500f, 0f).AddComponent<Location>();
             host.Map.AddPin(new Vector3(40f, 0f, 40f), Minimap.PinType.Boss, "$enemy_gdking", true, false);
             host.Run(3f);
@@ -96,8 +97,8 @@ namespace CalneMex.Wayfinder.Tests
             WayfinderPlugin.PinManager.Rename(crypt.id, "Old crypt");
             host.Run(15f);
             Assert.Equal("Old crypt", crypt.displayName);
-            WayfinderPinRecord boss = Records(WayfinderPinCategory.Boss).Single();
-            Assert.Equal(("Eikthyr", "item:TrophyEikthyr"), (boss.displayName, boss.iconKey));
+            // A boss with no trophy among the items keeps its site's icon: the citadel is a dungeon.
+            Assert.Equal(new[] { ("Eikthyr", "item:TrophyEikthyr"), ("The Queen", "wayfinder:dungeon") }, Records(WayfinderPinCategory.Boss).OrderBy(r => r.x).Select(r => (r.displayName, r.iconKey)));
         }
 
         [Fact]

@@ -49,6 +49,12 @@ namespace CalneMex.Wayfinder.Tests
             host.Run(0.1f);
             Assert.Equal(new[] { 40f }, host.OwnPins.Select(p => p.m_pos.x));
 
+            // A custom pin takes a resource icon only when its name names one: "hunting" is no tin.
+            host.Item("TinOre", "$item_tinore");
+            Pin("Hunting spot", WayfinderPinCategory.Custom, 50f, 40f, "wayfinder:custom");
+            host.Run(1.1f);
+            Assert.Equal("Wayfinder Custom", host.OwnPins.Single(p => p.m_pos.x == 50f).m_icon.name);
+
             // Another world brings its own pins.
             ZNet.instance.m_worldUID = 2002L;
             host.Run(1.1f);

@@ -14,10 +14,10 @@ namespace CalneMex.Wayfinder.Icons
         {
             string value = Normalize(prefabName);
 
-            // These four names would otherwise fall through to later rules ("hildirplainsfortress"
-            // contains "fort", "mistlandsdvergrtownentrance" contains no dungeon word), so they
-            // are pinned to Dungeon first.
-            if (ContainsAny(value, "hildircave", "hildircrypt", "hildirplainsfortress", "mistlandsdvergrtownentrance"))
+            // These five names would otherwise fall through to later rules ("hildirplainsfortress"
+            // contains "fort", the two Dvergr entrances contain no dungeon word), so they are
+            // pinned to Dungeon first.
+            if (ContainsAny(value, "hildircave", "hildircrypt", "hildirplainsfortress", "mistlandsdvergrtownentrance", "mistlandsdvergrbossentrance"))
                 return WayfinderPinCategory.Dungeon;
 
             // Checked before IsDungeon so a tar pit never becomes a dungeon through a shared
@@ -404,7 +404,7 @@ namespace CalneMex.Wayfinder.Icons
 
         private static bool LooksLikeResource(string n)
         {
-            return ContainsAny(n, "copper", "tin", "obsidian", "silver", "ironscrap", "scrapiron", "muddy", "flametal",
+            return ContainsTin(n) || ContainsAny(n, "copper", "obsidian", "silver", "ironscrap", "scrapiron", "muddy", "flametal",
                 "blackmarble", "softtissue", "crystal", "guck", "branch", "wood", "flint", "stone", "dandelion",
                 "raspberries", "blueberries", "thistle", "mushroom");
         }
@@ -420,11 +420,10 @@ namespace CalneMex.Wayfinder.Icons
                 return "wayfinder:resource";
             }
 
-            // First match wins, so "tin" is also hit by any name containing those letters, and
-            // "stone" catches "blackmarble"-free stone names only after the rarer materials are
-            // tried.
+            // First match wins, so "stone" catches "blackmarble"-free stone names only after the
+            // rarer materials are tried.
             if (n.Contains("copper")) return "item:CopperOre";
-            if (n.Contains("tin")) return "item:TinOre";
+            if (ContainsTin(n)) return "item:TinOre";
             if (n.Contains("obsidian")) return "item:Obsidian";
             if (n.Contains("silver")) return "item:SilverOre";
             if (n.Contains("ironscrap") || n.Contains("scrapiron") || n.Contains("muddy")) return "item:IronScrap";
@@ -446,6 +445,20 @@ namespace CalneMex.Wayfinder.Icons
             if (!string.IsNullOrEmpty(existingKey) && existingKey.StartsWith("item:", System.StringComparison.OrdinalIgnoreCase))
                 return existingKey;
             return "wayfinder:resource";
+        }
+
+        /// <summary>
+        /// True when "tin" occurs other than as the "ting" of a word such as "hunting" or
+        /// "meeting", which names no tin.
+        /// </summary>
+        private static bool ContainsTin(string n)
+        {
+            for (int i = n.IndexOf("tin", System.StringComparison.Ordinal); i >= 0; i = n.IndexOf("tin", i + 1, System.StringComparison.Ordinal))
+            {
+                if (i + 3 >= n.Length || n[i + 3] != 'g')
+                    return true;
+            }
+            return false;
         }
 
         private static bool IsSpawnerLike(string n)

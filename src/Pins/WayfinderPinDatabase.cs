@@ -106,8 +106,9 @@ internal sealed class WayfinderPinDatabase
                 _log.LogWarning("Could not read the primary Wayfinder world database: " + exception.Message);
             }
 
-            if (candidate == null)
+            if (candidate == null || candidate.worldUid != worldUid)
             {
+                candidate = null;
                 loadFailed = true;
             }
 
