@@ -355,8 +355,9 @@ namespace CalneMex.Wayfinder.Discovery
                     continue;
                 }
                 // Records in these categories, and runestones, keep their stored metadata
-                // unchanged.
-                if (record.category == WayfinderPinCategory.Boss || record.category == WayfinderPinCategory.Trader || record.category == WayfinderPinCategory.Portal || record.category == WayfinderPinCategory.Spawner || WayfinderIconPolicy.IsRunestoneName(record.subtype) || string.Equals(record.iconKey, "wayfinder:runestone", StringComparison.OrdinalIgnoreCase) || TraderIdentity.IsTraderLocationPrefab(record.subtype))
+                // unchanged; a boss record still goes on to the purge below once the map shows
+                // that boss.
+                if ((record.category == WayfinderPinCategory.Boss && !(TryGetBossInfo(record.subtype, out _, out _) && HasVanillaBossPinNear(record.Position, 30f))) || record.category == WayfinderPinCategory.Trader || record.category == WayfinderPinCategory.Portal || record.category == WayfinderPinCategory.Spawner || WayfinderIconPolicy.IsRunestoneName(record.subtype) || string.Equals(record.iconKey, "wayfinder:runestone", StringComparison.OrdinalIgnoreCase) || TraderIdentity.IsTraderLocationPrefab(record.subtype))
                     continue;
 
                 string bossDisplayName;

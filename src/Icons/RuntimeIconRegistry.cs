@@ -18,6 +18,10 @@ namespace CalneMex.Wayfinder.Icons
             new Dictionary<string, WayfinderIconEntry>(System.StringComparer.OrdinalIgnoreCase);
         private readonly List<WayfinderIconEntry> _all = new List<WayfinderIconEntry>();
         private readonly List<WayfinderIconEntry> _trophies = new List<WayfinderIconEntry>();
+        // Embedded art never changes, so each rebuild reuses the entries made the first time
+        // instead of creating textures and sprites that nothing would release.
+        private readonly Dictionary<string, WayfinderIconEntry> _embedded =
+            new Dictionary<string, WayfinderIconEntry>(System.StringComparer.OrdinalIgnoreCase);
 
         internal bool IsBuilt { get; private set; }
         internal bool IsDirty { get; private set; }
@@ -175,6 +179,14 @@ namespace CalneMex.Wayfinder.Icons
 
         private void RegisterEmbeddedRgbaIcon(string key, string resourceName, string displayName, int width, int height)
         {
+            WayfinderIconEntry cached;
+            if (_embedded.TryGetValue(key, out cached))
+            {
+                _byKey[key] = cached;
+                _all.Add(cached);
+                return;
+            }
+
             try
             {
                 Assembly assembly = Assembly.GetExecutingAssembly();
@@ -256,6 +268,7 @@ namespace CalneMex.Wayfinder.Icons
                     // item whose key equals one of these keys would be overwritten here.
                     _byKey[key] = entry;
                     _all.Add(entry);
+                    _embedded[key] = entry;
                 }
             }
             catch (System.Exception ex)
@@ -573,6 +586,7 @@ namespace CalneMex.Wayfinder.Icons
                     // POIs/runestones should not offer boss trophies, creature trophies,
                     // resources, or unrelated Valheim items as their generic icon.
                     return string.Equals(entry.Key, "wayfinder:structure", System.StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(entry.Key, "wayfinder:poi", System.StringComparison.OrdinalIgnoreCase)
                         || string.Equals(entry.Key, "wayfinder:runestone", System.StringComparison.OrdinalIgnoreCase);
 
                 case Pins.WayfinderPinCategory.Vehicle:

@@ -495,6 +495,20 @@ namespace CalneMex.Wayfinder.Management
             });
 
             bool[] occupied = new bool[5];
+            // Each valid slot is claimed first by the record that sorts first with it, so a
+            // duplicate moved to a free slot never takes a slot that another record holds.
+            WayfinderPinRecord[] owners = new WayfinderPinRecord[occupied.Length];
+
+            for (int i = 0; i < trackedRecords.Count; i++)
+            {
+                WayfinderPinRecord record = trackedRecords[i];
+
+                if (record != null && record.trackSlot >= 0 && record.trackSlot < Mathf.Min(MaxTrackedPins, occupied.Length) && owners[record.trackSlot] == null)
+                {
+                    owners[record.trackSlot] = record;
+                    occupied[record.trackSlot] = true;
+                }
+            }
 
             for (int i = 0; i < trackedRecords.Count; i++)
             {
@@ -509,7 +523,7 @@ namespace CalneMex.Wayfinder.Management
 
                 // When the max was lowered, a slot at or above the new limit counts as invalid and
                 // is moved down or untracked.
-                if (slot < 0 || slot >= MaxTrackedPins || slot >= occupied.Length || occupied[slot])
+                if (slot < 0 || slot >= MaxTrackedPins || slot >= occupied.Length || owners[slot] != record)
                 {
                     slot = -1;
 

@@ -1223,12 +1223,12 @@ namespace CalneMex.Wayfinder.Management
         }
 
         /// <summary>
-        /// Eight icons per row, counting the leading Default button. The count starts at -1 so that
-        /// Default brings it to 0, and a row breaks before every 8th following icon.
+        /// Eight icons per row, counting the leading Default button. The count starts at 0 so that
+        /// Default brings it to 1, and a row breaks before every 8th button.
         /// </summary>
         private void DrawEditIconPickerGrid(CalneMex.Wayfinder.Pins.WayfinderPinRecord selected)
         {
-            int count = -1;
+            int count = 0;
             string displayedKey = GetDisplayedIconKey(selected);
             bool defaultSelected = !selected.iconOverride;
             UnityEngine.Sprite defaultSprite = ResolveExistingPinDefaultPreviewSprite(selected);
@@ -1413,7 +1413,7 @@ namespace CalneMex.Wayfinder.Management
         /// </summary>
         private void DrawIconPickerGrid()
         {
-            int count = -1;
+            int count = 0;
             UnityEngine.Sprite defaultSprite = ResolveCategoryDefaultPreviewSprite(_newPinCategory);
 
             UnityEngine.GUILayout.BeginHorizontal();

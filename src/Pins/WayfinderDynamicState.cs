@@ -117,7 +117,7 @@ namespace CalneMex.Wayfinder.Pins
             // Months are counted as 30 days and years as 365. For example, 400 days gives 13
             // months, which is not under 12, so it reads "1y ago".
             long months = days / 30;
-            if (months < 12)
+            if (months < 12 || days < 365)
             {
                 return months + "mo ago";
             }

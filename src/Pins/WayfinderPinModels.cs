@@ -203,7 +203,7 @@ namespace CalneMex.Wayfinder.Pins
             // Months use 30-day blocks and years use 365 days, so 400 days shows "1y ago" and 359
             // days shows "11mo ago".
             long months = days / 30L;
-            if (months < 12L)
+            if (months < 12L || days < 365L)
             {
                 return months + "mo ago";
             }
