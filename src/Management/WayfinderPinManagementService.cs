@@ -1,5 +1,6 @@
 using CalneMex.Wayfinder.Core;
 using CalneMex.Wayfinder.Pins;
+using CalneMex.Wayfinder.Tracking;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -39,9 +40,9 @@ namespace CalneMex.Wayfinder.Management
         {
             get
             {
-                // Tracking is limited to 1–5 slots, whatever the setting holds. 5 matches the size
-                // of the occupied arrays below.
-                return Mathf.Clamp(_config.MaxTrackedPins.Value, 1, 5);
+                // Tracking is limited to 1–5 slots, whatever the setting holds: one per colour of
+                // the tracking palette, the size of the occupied arrays below.
+                return Mathf.Clamp(_config.MaxTrackedPins.Value, 1, TrackedColorPalette.SlotCount);
             }
         }
 
@@ -408,7 +409,7 @@ namespace CalneMex.Wayfinder.Management
         /// </summary>
         private int FindFirstFreeTrackSlot()
         {
-            bool[] occupied = new bool[5];
+            bool[] occupied = new bool[TrackedColorPalette.SlotCount];
 
             IReadOnlyList<WayfinderPinRecord> records = _database.Records;
             for (int i = 0; i < records.Count; i++)
@@ -494,7 +495,7 @@ namespace CalneMex.Wayfinder.Management
                 return CompareRecords(a, b);
             });
 
-            bool[] occupied = new bool[5];
+            bool[] occupied = new bool[TrackedColorPalette.SlotCount];
             // Each valid slot is claimed first by the record that sorts first with it, so a
             // duplicate moved to a free slot never takes a slot that another record holds.
             WayfinderPinRecord[] owners = new WayfinderPinRecord[occupied.Length];
@@ -645,9 +646,8 @@ namespace CalneMex.Wayfinder.Management
 
             // An icon override is set even with an empty key, so an empty key still counts as
             // overridden until ResetIconToDefault runs.
-            string cleanKey = iconKey ?? string.Empty;
             record.iconOverride = true;
-            record.iconOverrideKey = cleanKey;
+            record.iconOverrideKey = iconKey ?? string.Empty;
             _database.AddOrUpdate(record);
             return true;
         }

@@ -793,7 +793,7 @@ namespace CalneMex.Wayfinder.Management
             }
 
             // JW's map/world convention uses forward as +Z = North, +X = East.
-            float heading = UnityEngine.Mathf.Atan2(dx, dz) * 57.2957795f;
+            float heading = UnityEngine.Mathf.Atan2(dx, dz) * UnityEngine.Mathf.Rad2Deg;
             if (heading < 0f)
             {
                 heading += 360f;
@@ -2199,7 +2199,7 @@ namespace CalneMex.Wayfinder.Management
         {
             for (int step = 0; step < 360; step += 3)
             {
-                float angle = step * 0.0174532925f;
+                float angle = step * UnityEngine.Mathf.Deg2Rad;
                 int x = UnityEngine.Mathf.RoundToInt(cx + UnityEngine.Mathf.Cos(angle) * rx);
                 int y = UnityEngine.Mathf.RoundToInt(cy + UnityEngine.Mathf.Sin(angle) * ry);
                 SetGlyphPixel(texture, x, y, color, thickness);

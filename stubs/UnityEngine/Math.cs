@@ -133,6 +133,7 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public const float Deg2Rad = (float)(Math.PI / 180.0);
         public const float Rad2Deg = 57.29578f;
 
         public static float Abs(float f) => Math.Abs(f);
