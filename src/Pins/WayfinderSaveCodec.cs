@@ -66,14 +66,14 @@ namespace CalneMex.Wayfinder.Pins
                       .Append(Encode(r.iconKey)).Append('|')
                       .Append(((int)r.category).ToString(CultureInfo.InvariantCulture)).Append('|')
                       .Append(((int)r.source).ToString(CultureInfo.InvariantCulture)).Append('|')
-                      .Append(F(r.x)).Append('|')
-                      .Append(F(r.y)).Append('|')
-                      .Append(F(r.z)).Append('|')
-                      .Append(F(r.scale)).Append('|')
-                      .Append(F(r.colorR)).Append('|')
-                      .Append(F(r.colorG)).Append('|')
-                      .Append(F(r.colorB)).Append('|')
-                      .Append(F(r.colorA)).Append('|')
+                      .Append(FormatFloat(r.x)).Append('|')
+                      .Append(FormatFloat(r.y)).Append('|')
+                      .Append(FormatFloat(r.z)).Append('|')
+                      .Append(FormatFloat(r.scale)).Append('|')
+                      .Append(FormatFloat(r.colorR)).Append('|')
+                      .Append(FormatFloat(r.colorG)).Append('|')
+                      .Append(FormatFloat(r.colorB)).Append('|')
+                      .Append(FormatFloat(r.colorA)).Append('|')
                       .Append(r.count.ToString(CultureInfo.InvariantCulture)).Append('|')
                       .Append(r.isCluster ? "1" : "0").Append('|')
                       .Append(r.favorite ? "1" : "0").Append('|')
@@ -106,9 +106,9 @@ namespace CalneMex.Wayfinder.Pins
                             sb.Append("M|")
                               .Append(Encode(r.id)).Append('|')
                               .Append(Encode(m.key)).Append('|')
-                              .Append(F(m.x)).Append('|')
-                              .Append(F(m.y)).Append('|')
-                              .Append(F(m.z))
+                              .Append(FormatFloat(m.x)).Append('|')
+                              .Append(FormatFloat(m.y)).Append('|')
+                              .Append(FormatFloat(m.z))
                               .AppendLine();
                         }
                     }
@@ -192,7 +192,7 @@ namespace CalneMex.Wayfinder.Pins
             }
 
             // An unparsable version becomes 1.
-            int schemaVersion = I(header[1], 1);
+            int schemaVersion = ParseInt(header[1], 1);
             WayfinderWorldData data = new WayfinderWorldData();
             data.schemaVersion = schemaVersion;
             data.worldUid = uid;
@@ -242,27 +242,27 @@ namespace CalneMex.Wayfinder.Pins
                     rec.displayName = Decode(p[2]);
                     rec.subtype = Decode(p[3]);
                     rec.iconKey = Decode(p[4]);
-                    rec.category = (WayfinderPinCategory)I(p[5], 0);
-                    rec.source = (WayfinderPinSource)I(p[6], 0);
-                    rec.x = V(p[7], 0f);
-                    rec.y = V(p[8], 0f);
-                    rec.z = V(p[9], 0f);
-                    rec.scale = V(p[10], 1f);
-                    rec.colorR = V(p[11], 1f);
-                    rec.colorG = V(p[12], 1f);
-                    rec.colorB = V(p[13], 1f);
-                    rec.colorA = V(p[14], 1f);
-                    rec.count = I(p[15], 1);
+                    rec.category = (WayfinderPinCategory)ParseInt(p[5], 0);
+                    rec.source = (WayfinderPinSource)ParseInt(p[6], 0);
+                    rec.x = ParseFloat(p[7], 0f);
+                    rec.y = ParseFloat(p[8], 0f);
+                    rec.z = ParseFloat(p[9], 0f);
+                    rec.scale = ParseFloat(p[10], 1f);
+                    rec.colorR = ParseFloat(p[11], 1f);
+                    rec.colorG = ParseFloat(p[12], 1f);
+                    rec.colorB = ParseFloat(p[13], 1f);
+                    rec.colorA = ParseFloat(p[14], 1f);
+                    rec.count = ParseInt(p[15], 1);
                     rec.isCluster = p[16] == "1";
                     rec.favorite = p[17] == "1";
                     rec.tracked = p.Length >= 19 && p[18] == "1";
-                    rec.trackSlot = p.Length >= 20 ? I(p[19], -1) : -1;
-                    rec.lastSeenUnix = p.Length >= 21 ? L(p[20], 0L) : 0L;
+                    rec.trackSlot = p.Length >= 20 ? ParseInt(p[19], -1) : -1;
+                    rec.lastSeenUnix = p.Length >= 21 ? ParseLong(p[20], 0L) : 0L;
                     rec.dynamicLive = false;
                     rec.portalTag = p.Length >= 22 ? Decode(p[21]) : string.Empty;
                     rec.portalConnectionKnown = p.Length >= 23 && p[22] == "1";
                     rec.portalConnected = p.Length >= 24 && p[23] == "1";
-                    rec.portalStatusSeenUnix = p.Length >= 25 ? L(p[24], 0L) : 0L;
+                    rec.portalStatusSeenUnix = p.Length >= 25 ? ParseLong(p[24], 0L) : 0L;
                     rec.portalNameOverride = p.Length >= 26 && p[25] == "1";
                     rec.vehicleNameOverride = p.Length >= 27 && p[26] == "1";
                     rec.iconOverride = p.Length >= 28 && p[27] == "1";
@@ -300,9 +300,9 @@ namespace CalneMex.Wayfinder.Pins
                         owner.members.Add(new WayfinderClusterMember
                         {
                             key = Decode(p[2]),
-                            x = V(p[3], 0f),
-                            y = V(p[4], 0f),
-                            z = V(p[5], 0f)
+                            x = ParseFloat(p[3], 0f),
+                            y = ParseFloat(p[4], 0f),
+                            z = ParseFloat(p[5], 0f)
                         });
                     }
                 }
@@ -345,24 +345,24 @@ namespace CalneMex.Wayfinder.Pins
         /// "R" with the invariant culture round-trips the float exactly and always uses '.'
         /// whatever the locale.
         /// </summary>
-        private static string F(float value)
+        private static string FormatFloat(float value)
         {
             return value.ToString("R", CultureInfo.InvariantCulture);
         }
 
-        private static float V(string value, float fallback)
+        private static float ParseFloat(string value, float fallback)
         {
             float parsed;
             return float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed) ? parsed : fallback;
         }
 
-        private static int I(string value, int fallback)
+        private static int ParseInt(string value, int fallback)
         {
             int parsed;
             return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed) ? parsed : fallback;
         }
 
-        private static long L(string value, long fallback)
+        private static long ParseLong(string value, long fallback)
         {
             long parsed;
             return long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed) ? parsed : fallback;
