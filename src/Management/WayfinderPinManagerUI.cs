@@ -673,15 +673,15 @@ namespace CalneMex.Wayfinder.Management
 
                     float da = HorizontalDistanceSq(a, playerPosition);
                     float db = HorizontalDistanceSq(b, playerPosition);
-                    int distance = da.CompareTo(db);
-                    if (distance == 0)
+                    int distanceCompare = da.CompareTo(db);
+                    if (distanceCompare == 0)
                     {
                         string an = a == null ? string.Empty : a.displayName;
                         string bn = b == null ? string.Empty : b.displayName;
                         return string.Compare(an, bn, StringComparison.OrdinalIgnoreCase);
                     }
 
-                    return distance;
+                    return distanceCompare;
                 });
             }
 
